@@ -12,7 +12,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Rendering;
 using TMPro;
 
 namespace ItemVault
@@ -444,7 +443,7 @@ namespace ItemVault
             int amount = Mathf.Clamp(message.amount, 1, 1000);
             switch (message.action)
             {
-                case VaultActionMessage.Give:
+                case VaultActionMessage.Take:
                 {
                     VaultEntry entry = vault.Find(message.entryId);
                     if (entry != null && !entry.IsChoice)
@@ -453,12 +452,12 @@ namespace ItemVault
                     }
                     break;
                 }
-                case VaultActionMessage.GiveAll:
+                case VaultActionMessage.TakeAll:
                 {
                     vault.status = vault.TakeAllItems();
                     break;
                 }
-                case VaultActionMessage.Select:
+                case VaultActionMessage.Choose:
                 {
                     VaultEntry entry = vault.Find(message.entryId);
                     PickupIndex choice = new PickupIndex(message.pickup);
@@ -478,18 +477,18 @@ namespace ItemVault
                     }
                     break;
                 }
-                case VaultActionMessage.CollectAll:
+                case VaultActionMessage.CollectMap:
                 {
                     int found = CollectAllOnMap();
                     vault.status = "Найдено на карте: " + found + ". Собираю по " + CollectPerTick.Value + " каждые " + CollectInterval.Value + " с.";
                     break;
                 }
-                case VaultActionMessage.AdminSpawn:
+                case VaultActionMessage.Spawn:
                 {
                     vault.status = AdminSpawn(vault, new PickupIndex(message.pickup), amount);
                     break;
                 }
-                case VaultActionMessage.ShareOut:
+                case VaultActionMessage.ToShared:
                 {
                     VaultEntry entry = vault.Find(message.entryId);
                     if (entry != null)
@@ -506,7 +505,7 @@ namespace ItemVault
                     }
                     break;
                 }
-                case VaultActionMessage.ShareIn:
+                case VaultActionMessage.FromShared:
                 {
                     VaultEntry entry = shared.Find(message.entryId);
                     if (entry != null)
@@ -521,7 +520,7 @@ namespace ItemVault
                     }
                     break;
                 }
-                case VaultActionMessage.DropItem:
+                case VaultActionMessage.Drop:
                 {
                     VaultEntry entry = vault.Find(message.entryId);
                     if (entry != null)
@@ -550,7 +549,7 @@ namespace ItemVault
                     }
                     break;
                 }
-                case VaultActionMessage.GiveQueue:
+                case VaultActionMessage.ApplyQueue:
                 {
                     // A vault whose owner has not sent a queue yet is treated as having an empty
                     // queue.
