@@ -1532,9 +1532,9 @@ namespace ItemVault
             {
                 if (user != null)
                 {
-                    // Restored lines are applied only when GetVault creates a vault; a vault that
-                    // already exists keeps its content.
-                    GetVault(user);
+                    // The run start's queue sync has already created the vault, so the restored
+                    // lines go into it too; RestoreInto takes each saved block only once.
+                    RestoreInto(GetVault(user));
                 }
             }
             shared.dirty = true;
