@@ -75,7 +75,7 @@ namespace RoR2
 
     public class NetworkUser : MonoBehaviour
     {
-        private static readonly List<NetworkUser> instances = new List<NetworkUser>();
+        internal static readonly List<NetworkUser> instances = new List<NetworkUser>();
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instances.AsReadOnly();
         public NetworkUserId id;
         public CharacterMaster master;
@@ -268,6 +268,19 @@ namespace RoR2
                 SpawnBody(user.master);
             }
             return user;
+        }
+
+        /// <summary>A remote player leaves: its master, body and connection go with it.</summary>
+        public static void Leave(NetworkUser user)
+        {
+            NetworkUser.instances.Remove(user);
+            user.client.Disconnect();
+            if (user.master != null)
+            {
+                UnityEngine.Object.DestroyImmediate(user.master.GetBody() != null ? user.master.GetBody().gameObject : null);
+                UnityEngine.Object.DestroyImmediate(user.master.gameObject);
+            }
+            UnityEngine.Object.DestroyImmediate(user.gameObject);
         }
 
         /// <summary>The local player's body spawns (again) as the named survivor; false for an unknown name.</summary>

@@ -123,12 +123,15 @@ namespace UnityEngine.Networking
             return true;
         }
 
-        /// <summary>Stand-in only: connects to the server and returns the server's connection to this client.</summary>
+        /// <summary>Stand-in only: connects (again) to the server and returns the server's connection to this client.</summary>
         public NetworkConnection Connect()
         {
             isConnected = true;
-            toClient = new NetworkConnection();
-            toClient.client = this;
+            if (toClient == null)
+            {
+                toClient = new NetworkConnection();
+                toClient.client = this;
+            }
             return toClient;
         }
 
