@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
 using ItemVault;
+using RoR2;
 using Xunit;
 
 public class VaultTests
@@ -30,8 +33,15 @@ public class VaultTests
         Assert.Contains("{Soldier Syringe x2}", vault);
         Assert.DoesNotContain("Soldier Syringe x3", Game.Do("inventory"));
         Assert.Matches("Выдаётся: (8|10)", Game.Vault());
-        Assert.Contains("Soldier Syringe x4", Game.Do("wait 1.5", "inventory"));
-        Assert.Contains("Soldier Syringe x10", Game.Do("wait 4", "inventory"));
+        List<int> seen = new List<int>();
+        for (int i = 0; i < 14; i++)
+        {
+            Game.Do("wait 0.5");
+            seen.Add(Session.local.master.inventory.GetItemCount(PickupCatalog.GetPickupDef(Game.Find("Syringe")).itemIndex));
+        }
+        Assert.All(seen.Zip(seen.Skip(1), (a, b) => b - a), step => Assert.True(step == 0 || step == 2));
+        Assert.Contains(0, seen.Zip(seen.Skip(1), (a, b) => b - a).Take(8));
+        Assert.Equal(10, seen.Last());
         Assert.DoesNotContain("Выдаётся", Game.Vault());
         Assert.Contains("Взято: Soldier Syringe x2", Game.Do("click ctrl shift Soldier Syringe", "show"));
     }
