@@ -10,6 +10,7 @@ public class SyncTests
     private const short MsgVaultSync = 18774;
     private const short MsgVaultAction = 18775;
     private VaultSyncMessage last;
+    private string status;
 
     /// <summary>A fresh run that Bob joins; his client keeps the last sync the host sends him.</summary>
     private NetworkUser JoinBob()
@@ -17,7 +18,12 @@ public class SyncTests
         Game.Fresh();
         Game.Do("join Bob");
         NetworkUser bob = NetworkUser.readOnlyInstancesList.Last();
-        bob.client.RegisterHandler(MsgVaultSync, message => last = message.ReadMessage<VaultSyncMessage>());
+        bob.client.RegisterHandler(MsgVaultSync, message =>
+        {
+            // As the client does, the last non-empty status stands.
+            last = message.ReadMessage<VaultSyncMessage>();
+            status = last.status.Length > 0 ? last.status : status;
+        });
         return bob;
     }
 
@@ -85,7 +91,7 @@ public class SyncTests
         Act(bob, VaultActionMessage.Choose, choice.id, "Feather", 1);
         Assert.Contains(last.entries, e => e.IsChoice);
         Act(bob, VaultActionMessage.Choose, choice.id, "Hoof", 1);
-        Assert.Equal("Выбрано: Goat Hoof x1", last.status);
+        Assert.Equal("Выбрано: Goat Hoof x1", status);
         Assert.DoesNotContain(last.entries, e => e.IsChoice);
     }
 
