@@ -47,7 +47,7 @@ public static class Host
         {
             case "drop":
                 number = words.Length > 2 && int.TryParse(words[2], out number) ? number : 1;
-                Console.WriteLine(Session.Drop(words.Length > 1 ? words[1] : "", number) ? "Dropped " + number + " x " + words[1] : "Unknown item: " + rest);
+                Console.WriteLine(Session.Drop(words.Length > 1 ? words[1] : "", number) ? "Dropped " + number + " x " + words[1] : "Unknown item: " + (words.Length > 1 ? words[1] : ""));
                 break;
             case "command":
                 Session.SetCommand(rest == "on");

@@ -47,7 +47,6 @@ namespace ProperSave
         public static void Load(string path)
         {
             SaveFile file = SaveFile.Read(path);
-            Session.EndRun();
             Session.StartRun();
             if (OnLoadingEnded != null)
             {

@@ -215,9 +215,10 @@ namespace RoR2
             }
         }
 
-        /// <summary>A run starts with the players so far (the local host alone at first).</summary>
+        /// <summary>A run starts (any running one ends first) with the players so far (the local host alone at first).</summary>
         public static void StartRun()
         {
+            EndRun();
             if (local == null)
             {
                 NetworkServer.active = true;
