@@ -71,7 +71,6 @@ namespace RoR2
 
     public class ItemDef : ScriptableObject
     {
-        public ItemIndex itemIndex;
         public ItemTier tier;
         public bool hidden;
         public string descriptionToken;
@@ -90,9 +89,7 @@ namespace RoR2
 
     public class EquipmentDef : ScriptableObject
     {
-        public EquipmentIndex equipmentIndex;
         public bool canDrop = true;
-        public bool isLunar;
         public string descriptionToken;
         public Sprite pickupIconSprite;
         public AssetReferenceT<Sprite> pickupIconSpriteReference;
@@ -100,7 +97,6 @@ namespace RoR2
 
     public class ItemTierDef : ScriptableObject
     {
-        public ItemTier tier;
         public bool isDroppable;
     }
 
@@ -249,7 +245,6 @@ namespace RoR2
         {
             ItemTierDef def = new ItemTierDef();
             def.name = name;
-            def.tier = tier;
             def.isDroppable = droppable;
             ItemTierCatalog.tiers[tier] = def;
         }
@@ -274,13 +269,12 @@ namespace RoR2
             PickupDef def = Pickup(name, display);
             ItemDef item = new ItemDef();
             item.name = name;
-            item.itemIndex = (ItemIndex)ItemCatalog.items.Count;
             item.tier = tier;
             item.hidden = hidden;
             item.descriptionToken = name.ToUpperInvariant() + "_DESC";
             Language.strings[item.descriptionToken] = display + " does its work.";
             ItemCatalog.items.Add(item);
-            def.itemIndex = item.itemIndex;
+            def.itemIndex = (ItemIndex)(ItemCatalog.items.Count - 1);
             def.itemTier = tier;
             def.isLunar = tier == ItemTier.Lunar;
             def.baseColor = TierColor(tier);
@@ -294,12 +288,10 @@ namespace RoR2
             PickupDef def = Pickup(name, display);
             EquipmentDef equipment = new EquipmentDef();
             equipment.name = name;
-            equipment.equipmentIndex = (EquipmentIndex)EquipmentCatalog.equipment.Count;
-            equipment.isLunar = lunar;
             equipment.descriptionToken = name.ToUpperInvariant() + "_DESC";
             Language.strings[equipment.descriptionToken] = display + " is used.";
             EquipmentCatalog.equipment.Add(equipment);
-            def.equipmentIndex = equipment.equipmentIndex;
+            def.equipmentIndex = (EquipmentIndex)(EquipmentCatalog.equipment.Count - 1);
             def.isLunar = lunar;
             def.baseColor = lunar ? new Color(0.3f, 0.6f, 1f) : new Color(1f, 0.5f, 0f);
             def.darkColor = def.baseColor;

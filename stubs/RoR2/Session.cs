@@ -44,14 +44,13 @@ namespace RoR2
 
     public class ArtifactDef
     {
-        public string cachedName;
     }
 
     public static class RoR2Content
     {
         public static class Artifacts
         {
-            public static readonly ArtifactDef Command = new ArtifactDef { cachedName = "Command" };
+            public static readonly ArtifactDef Command = new ArtifactDef();
         }
     }
 

@@ -170,11 +170,6 @@ namespace UnityEngine
             return gameObject.GetComponent<T>();
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            return gameObject.GetComponentsInChildren<T>(includeInactive);
-        }
-
         internal virtual Component CloneFor(GameObject target)
         {
             Component copy = (Component)MemberwiseClone();

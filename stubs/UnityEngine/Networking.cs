@@ -57,7 +57,6 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
 
@@ -76,7 +75,6 @@ namespace UnityEngine.Networking
             if (handlers.TryGetValue(msgType, out handler))
             {
                 NetworkMessage netMsg = new NetworkMessage();
-                netMsg.msgType = msgType;
                 netMsg.conn = conn;
                 netMsg.reader = new NetworkReader(writer.ToArray());
                 handler(netMsg);
