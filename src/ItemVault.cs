@@ -39,6 +39,7 @@ namespace ItemVault
         public bool dirty = true;
         public string status = "";
         public NetworkUser owner;
+        public string key;
         public bool queueKnown;
         public bool loop;
         public int pendingGive;

@@ -406,7 +406,19 @@ namespace ItemVault
             if (!vaults.TryGetValue(user, out vault))
             {
                 vault = new PlayerVault();
+                foreach (KeyValuePair<NetworkUser, PlayerVault> left in vaults)
+                {
+                    // A player who left and came back takes up the vault left under his key.
+                    if (left.Key == null && left.Value.key == UserKey(user))
+                    {
+                        vault = left.Value;
+                        vault.dirty = true;
+                        vaults.Remove(left.Key);
+                        break;
+                    }
+                }
                 vault.owner = user;
+                vault.key = UserKey(user);
                 vaults[user] = vault;
                 RestoreInto(vault);
             }
@@ -846,7 +858,7 @@ namespace ItemVault
             }
             PickupDef def = PickupCatalog.GetPickupDef(index);
             // Several units go straight into the vault, while a single unit drops in front of the
-            // player as a normal droplet.
+            // player as a droplet and stays on the ground.
             if (amount > 1 && def != null)
             {
                 for (int i = 0; i < amount; i++)
@@ -862,6 +874,8 @@ namespace ItemVault
             }
             Vector3 aim = body.inputBank != null ? body.inputBank.aimDirection : body.transform.forward;
             aim.y = 0f;
+            // Counted like a drop from the vault, so the pickup stays in front of the player.
+            ignoreDrops[index] = GetOrZero(ignoreDrops, index) + 1;
             PickupDropletController.CreatePickupDroplet(index, body.corePosition + Vector3.up * 1.5f, aim.normalized * 8f + Vector3.up * 15f);
             return "Заспавнено: " + DisplayName(def);
         }
@@ -1496,7 +1510,7 @@ namespace ItemVault
             {
                 return;
             }
-            // Runs only on the host. The text holds every owned vault plus the shared one.
+            // Runs only on the host. The text holds every player's vault, also of those away, plus the shared one.
             data[SaveKey] = SerializeVaults();
         }
 
@@ -1554,16 +1568,26 @@ namespace ItemVault
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             foreach (PlayerVault vault in vaults.Values)
             {
-                if (vault.owner == null)
+                if (vault.key == null)
                 {
                     continue;
                 }
                 // Layout: "U|<UserKey>" opens a player's block and "S" opens the shared block.
                 // Then comes one line per entry: "I|name|count" for items or
                 // "C|name|count|opt1,opt2" for choices. Entries whose pickup is missing from the
-                // catalog are left out.
-                sb.Append("U|").Append(UserKey(vault.owner)).Append('\n');
+                // catalog are left out. A player who has left is saved under the key his vault
+                // was made with.
+                sb.Append("U|").Append(vault.key).Append('\n');
                 AppendEntries(sb, vault.entries);
+            }
+            // Blocks loaded for players who have not come back yet are saved again as read.
+            foreach (KeyValuePair<string, List<string>> block in restoredVaults)
+            {
+                sb.Append("U|").Append(block.Key).Append('\n');
+                foreach (string line in block.Value)
+                {
+                    sb.Append(line).Append('\n');
+                }
             }
             sb.Append("S\n");
             AppendEntries(sb, shared.entries);

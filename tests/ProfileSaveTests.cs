@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using ItemVault;
 using RoR2;
@@ -81,6 +82,30 @@ public class ProfileSaveTests
         Assert.Contains("{Артефакт Команды ?}", vault);
         Assert.Contains("{Goat Hoof}", Game.Do("click Артефакт Команды", "show"));
         Assert.Contains("{Hopoo Feather x1}", Game.Do("click Назад", "click Общий инвентарь", "show"));
+    }
+
+    [Fact]
+    public void VaultOfAPlayerWhoIsAwayIsKeptInTheRunAndInItsSaves()
+    {
+        Game.Fresh();
+        NetworkUser bob = Session.Join("Bob");
+        ItemVaultPlugin.GiveToVault(bob, Game.Find("Syringe"), 3);
+        Game.Do("wait 0.1");
+        Session.Leave(bob);
+        Assert.Equal(3, ItemsOfBobComingBack());
+        Game.Do("save " + SaveFile, "load " + SaveFile, "save " + SaveFile, "load " + SaveFile);
+        Assert.Equal(3, ItemsOfBobComingBack());
+    }
+
+    /// <summary>Bob joins again, counts the items of the first sync he gets and leaves.</summary>
+    private static int ItemsOfBobComingBack()
+    {
+        NetworkUser bob = Session.Join("Bob");
+        int count = -1;
+        bob.client.RegisterHandler(18774, message => count = message.ReadMessage<VaultSyncMessage>().entries.Sum(e => e.count));
+        Game.Do("wait 0.1");
+        Session.Leave(bob);
+        return count;
     }
 
     [Fact]
