@@ -406,10 +406,11 @@ namespace ItemVault
             if (!vaults.TryGetValue(user, out vault))
             {
                 vault = new PlayerVault();
+                string key = UserKey(user);
                 foreach (KeyValuePair<NetworkUser, PlayerVault> left in vaults)
                 {
                     // A player who left and came back takes up the vault left under his key.
-                    if (left.Key == null && left.Value.key == UserKey(user))
+                    if (left.Key == null && left.Value.key == key)
                     {
                         vault = left.Value;
                         vault.dirty = true;
@@ -418,7 +419,7 @@ namespace ItemVault
                     }
                 }
                 vault.owner = user;
-                vault.key = UserKey(user);
+                vault.key = key;
                 vaults[user] = vault;
                 RestoreInto(vault);
             }
@@ -1510,7 +1511,8 @@ namespace ItemVault
             {
                 return;
             }
-            // Runs only on the host. The text holds every player's vault, also of those away, plus the shared one.
+            // Runs only on the host. The text holds every player's vault, also of those away,
+            // plus the shared one.
             data[SaveKey] = SerializeVaults();
         }
 
@@ -1568,10 +1570,6 @@ namespace ItemVault
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             foreach (PlayerVault vault in vaults.Values)
             {
-                if (vault.key == null)
-                {
-                    continue;
-                }
                 // Layout: "U|<UserKey>" opens a player's block and "S" opens the shared block.
                 // Then comes one line per entry: "I|name|count" for items or
                 // "C|name|count|opt1,opt2" for choices. Entries whose pickup is missing from the
