@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using HarmonyLib;
 using RoR2;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace ItemVault

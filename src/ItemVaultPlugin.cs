@@ -8,7 +8,6 @@ using BepInEx.Configuration;
 using RoR2;
 using RoR2.UI;
 using UnityEngine.Networking;
-using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.AddressableAssets;

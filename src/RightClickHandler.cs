@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
-using RoR2.UI;
 
 namespace ItemVault
 {
