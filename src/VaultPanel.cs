@@ -138,10 +138,10 @@ namespace ItemVault
             row.childForceExpandHeight = true;
 
             ItemVaultPlugin plugin = ItemVaultPlugin.Instance;
-            takeAllButton = AddButton(buttons, "Взять все", () => plugin.SendAction(2, 0, PickupIndex.none));
-            collectMapButton = AddButton(buttons, "Собрать с карты", () => plugin.SendAction(4, 0, PickupIndex.none));
+            takeAllButton = AddButton(buttons, "Взять все", () => plugin.SendAction(VaultActionMessage.TakeAll, 0, PickupIndex.none));
+            collectMapButton = AddButton(buttons, "Собрать с карты", () => plugin.SendAction(VaultActionMessage.CollectMap, 0, PickupIndex.none));
             sharedButton = AddButton(buttons, "Общий инвентарь", () => SetMode(Mode.Shared));
-            applyButton = AddButton(buttons, "Применить очередь", () => plugin.SendAction(8, 0, PickupIndex.none));
+            applyButton = AddButton(buttons, "Применить очередь", () => plugin.SendAction(VaultActionMessage.ApplyQueue, 0, PickupIndex.none));
             queueButton = AddButton(buttons, "Очередь Команды", () => SetMode(Mode.Queue));
             settingsButton = AddButton(buttons, "Настройки", () => SetMode(Mode.Settings));
             adminButton = AddButton(buttons, "Админ", () => SetMode(Mode.Admin));
@@ -315,15 +315,15 @@ namespace ItemVault
                 // is why changing the click mode must force a rebuild. The foreach variable is
                 // captured per iteration, so every lambda acts on its own entry id.
                 if (clickMode == ClickMode.Drop)
-                    onClick = () => plugin.SendAction(9, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount());
+                    onClick = () => plugin.SendAction(VaultActionMessage.Drop, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount());
                 else if (clickMode == ClickMode.Delete)
-                    onClick = () => plugin.SendAction(10, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount());
+                    onClick = () => plugin.SendAction(VaultActionMessage.Delete, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount());
                 else if (entry.IsChoice)
                     onClick = () => { choosingId = entry.id; SetMode(Mode.Choose); };
                 else
-                    onClick = () => plugin.SendAction(1, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount());
+                    onClick = () => plugin.SendAction(VaultActionMessage.Take, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount());
                 AddCell(cells, entry.pickup, entry.count, entry.IsChoice, onClick, null,
-                    () => plugin.SendAction(6, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount()));
+                    () => plugin.SendAction(VaultActionMessage.ToShared, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount()));
             }
         }
 
@@ -348,7 +348,7 @@ namespace ItemVault
             // Shared cells have no right-click action.
             foreach (VaultEntry entry in plugin.clientShared)
                 AddCell(cells, entry.pickup, entry.count, entry.IsChoice,
-                    () => plugin.SendAction(7, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount()));
+                    () => plugin.SendAction(VaultActionMessage.FromShared, entry.id, PickupIndex.none, ItemVaultPlugin.ClickAmount()));
         }
 
         private void RebuildSettings()
@@ -507,7 +507,7 @@ namespace ItemVault
             {
                 PickupIndex picked = index;
                 // A count of 0 means the option cells show no count label.
-                AddCell(cells, index, 0, false, () => plugin.SendAction(3, choice.id, picked, ItemVaultPlugin.ClickAmount()));
+                AddCell(cells, index, 0, false, () => plugin.SendAction(VaultActionMessage.Choose, choice.id, picked, ItemVaultPlugin.ClickAmount()));
             }
         }
 
@@ -599,7 +599,7 @@ namespace ItemVault
                     // The mode is read at click time, so the same cells spawn items in Admin mode
                     // and queue them in Queue mode.
                     if (mode == Mode.Admin)
-                        ItemVaultPlugin.Instance.SendAction(5, 0, picked, ItemVaultPlugin.ClickAmount());
+                        ItemVaultPlugin.Instance.SendAction(VaultActionMessage.Spawn, 0, picked, ItemVaultPlugin.ClickAmount());
                     else
                         ItemVaultPlugin.Instance.QueueAdd(picked, ItemVaultPlugin.ClickAmount());
                 });
