@@ -177,7 +177,7 @@ namespace ItemVault
                 prefix: new HarmonyMethod(typeof(ItemVaultPlugin), "SceneExitBeginPrefix"));
 
             HookProperSave();
-            Logger.LogInfo("ItemVault 1.5.0 loaded");
+            Logger.LogInfo(PluginName + " " + PluginVersion + " loaded");
         }
 
         private void OnRunStart(Run run)
@@ -299,12 +299,12 @@ namespace ItemVault
                 version++;
                 return;
             }
-            VaultActionMessage action2 = new VaultActionMessage();
-            action2.action = action;
-            action2.entryId = entryId;
-            action2.pickup = pickup.value;
-            action2.amount = amount;
-            client.Send(MsgVaultAction, action2);
+            VaultActionMessage message = new VaultActionMessage();
+            message.action = action;
+            message.entryId = entryId;
+            message.pickup = pickup.value;
+            message.amount = amount;
+            client.Send(MsgVaultAction, message);
         }
 
         internal void SendQueue()
@@ -767,7 +767,7 @@ namespace ItemVault
             {
                 return true;
             }
-            float now = UnityEngine.Time.unscaledTime;
+            float now = Time.unscaledTime;
             // The chat notice is throttled to one every 3 seconds of unscaled time.
             // lastExitBlockedMessage starts at -100, so the first blocked attempt always
             // announces.
@@ -1912,28 +1912,28 @@ namespace ItemVault
                 Dictionary<string, int> activeBuilds = new Dictionary<string, int>();
                 foreach (string line in File.ReadAllLines(ProfilesPath, System.Text.Encoding.UTF8))
                 {
-                    string[] f = line.Split('|');
-                    int v;
+                    string[] fields = line.Split('|');
+                    int active;
                     // File format: "A|survivor|active" sets the active build, and
                     // "B|survivor|name|queue" adds a build in file order.
-                    if (f.Length >= 3 && f[0] == "A")
+                    if (fields.Length >= 3 && fields[0] == "A")
                     {
-                        if (int.TryParse(f[2], out v))
+                        if (int.TryParse(fields[2], out active))
                         {
-                            activeBuilds[f[1]] = v;
+                            activeBuilds[fields[1]] = active;
                         }
                     }
-                    else if (f.Length >= 4 && f[0] == "B")
+                    else if (fields.Length >= 4 && fields[0] == "B")
                     {
                         SurvivorProfile profile;
-                        if (!profiles.TryGetValue(f[1], out profile))
+                        if (!profiles.TryGetValue(fields[1], out profile))
                         {
                             profile = new SurvivorProfile();
-                            profiles[f[1]] = profile;
+                            profiles[fields[1]] = profile;
                         }
                         QueueBuild build = new QueueBuild();
-                        build.name = f[2];
-                        build.queue = f[3];
+                        build.name = fields[2];
+                        build.queue = fields[3];
                         profile.builds.Add(build);
                     }
                 }

@@ -505,9 +505,8 @@ namespace ItemVault
                 : plugin.clientStatus;
             foreach (PickupIndex index in choice.options)
             {
-                PickupIndex picked = index;
                 // A count of 0 means the option cells show no count label.
-                AddCell(cells, index, 0, false, () => plugin.SendAction(VaultActionMessage.Choose, choice.id, picked, ItemVaultPlugin.ClickAmount()));
+                AddCell(cells, index, 0, false, () => plugin.SendAction(VaultActionMessage.Choose, choice.id, index, ItemVaultPlugin.ClickAmount()));
             }
         }
 
@@ -537,7 +536,7 @@ namespace ItemVault
                 // The section colour comes from the key's first slot. A pickup with no def falls
                 // back to white.
                 PickupDef def = PickupCatalog.GetPickupDef(plugin.queue[slots[0]].pickup);
-                RectTransform s = AddSection(grid, "Очередь: " + ItemVaultPlugin.SectionName(key), def != null ? def.baseColor : Color.white);
+                RectTransform section = AddSection(grid, "Очередь: " + ItemVaultPlugin.SectionName(key), def != null ? def.baseColor : Color.white);
                 // The synced position is wrapped into this key's slot count: position 5 with 3
                 // slots marks slot index 2, shown as ">3". A key missing from the dictionary
                 // counts as 0.
@@ -550,7 +549,7 @@ namespace ItemVault
                     if (loop && i == current)
                         corner = ">" + (i + 1) + "  " + ItemVaultPlugin.GetOrZero(plugin.clientProgress, key) + "/" + slot.count;
                     PickupIndex pickedSlot = slot.pickup;
-                    AddCell(s, pickedSlot, slot.count, false,
+                    AddCell(section, pickedSlot, slot.count, false,
                         () => plugin.QueueAdd(pickedSlot, ItemVaultPlugin.ClickAmount()),
                         corner,
                         () => plugin.QueueRemove(index, ItemVaultPlugin.ClickAmount()));
@@ -593,15 +592,14 @@ namespace ItemVault
                     currentKey = key;
                     section = AddSection(catalogGrid, ItemVaultPlugin.SectionName(key), def.baseColor);
                 }
-                PickupIndex picked = index;
                 AddCell(section, index, 0, false, () =>
                 {
                     // The mode is read at click time, so the same cells spawn items in Admin mode
                     // and queue them in Queue mode.
                     if (mode == Mode.Admin)
-                        ItemVaultPlugin.Instance.SendAction(VaultActionMessage.Spawn, 0, picked, ItemVaultPlugin.ClickAmount());
+                        ItemVaultPlugin.Instance.SendAction(VaultActionMessage.Spawn, 0, index, ItemVaultPlugin.ClickAmount());
                     else
-                        ItemVaultPlugin.Instance.QueueAdd(picked, ItemVaultPlugin.ClickAmount());
+                        ItemVaultPlugin.Instance.QueueAdd(index, ItemVaultPlugin.ClickAmount());
                 });
             }
         }
