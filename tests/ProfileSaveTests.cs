@@ -102,7 +102,7 @@ public class ProfileSaveTests
     {
         NetworkUser bob = Session.Join("Bob");
         int count = -1;
-        bob.client.RegisterHandler(18774, message => count = message.ReadMessage<VaultSyncMessage>().entries.Sum(e => e.count));
+        bob.client.RegisterHandler(SyncTests.MsgVaultSync, message => count = message.ReadMessage<VaultSyncMessage>().entries.Sum(e => e.count));
         Game.Do("wait 0.1");
         Session.Leave(bob);
         return count;

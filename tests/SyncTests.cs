@@ -7,7 +7,7 @@ using Xunit;
 
 public class SyncTests
 {
-    private const short MsgVaultSync = 18774;
+    internal const short MsgVaultSync = 18774;
     private const short MsgVaultAction = 18775;
     private VaultSyncMessage last;
     private string status;
